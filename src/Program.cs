@@ -26,7 +26,6 @@ static class Program
     static void Main(string[] args)
     {
         // Initialize application
-        Application.SetHighDpiMode(HighDpiMode.SystemAware);
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
 

@@ -184,7 +184,8 @@ public class UpdateService : IDisposable
     {
         var basePath = Path.GetFullPath(string.IsNullOrEmpty(_installPath) ? "." : _installPath);
         var localPath = Path.GetFullPath(Path.Combine(basePath, folder, relativePath));
-        var relative = Path.GetRelativePath(basePath, localPath);
+        var prefix = basePath.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+        var relative = localPath.StartsWith(prefix, StringComparison.Ordinal) ? localPath.Substring(prefix.Length) : "..";
         if (relative == ".." ||
             relative.StartsWith(".." + Path.DirectorySeparatorChar) ||
             relative.StartsWith(".." + Path.AltDirectorySeparatorChar) ||
@@ -330,7 +331,7 @@ public class UpdateService : IDisposable
             using var response = await _httpClient.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, token);
             response.EnsureSuccessStatusCode();
 
-            using var contentStream = await response.Content.ReadAsStreamAsync(token);
+            using var contentStream = await response.Content.ReadAsStreamAsync();
             
             if (file.Compressed)
             {
@@ -346,7 +347,7 @@ public class UpdateService : IDisposable
                     {
                         await fileStream.WriteAsync(buffer, 0, bytesRead, token);
                         fileDownloaded += bytesRead;
-                        BytesProgressChanged?.Invoke(downloadedSoFar + fileDownloaded, totalBytes);
+                        BytesProgressChanged?.Invoke(downloadedSoFar + Math.Min(fileDownloaded, file.CompressedSize ?? file.Size), totalBytes);
                     }
                 }
                 
@@ -410,7 +411,7 @@ public class UpdateService : IDisposable
             using var response = await _httpClient.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, token);
             response.EnsureSuccessStatusCode();
 
-            using var contentStream = await response.Content.ReadAsStreamAsync(token);
+            using var contentStream = await response.Content.ReadAsStreamAsync();
             
             if (file.Compressed)
             {
@@ -427,7 +428,7 @@ public class UpdateService : IDisposable
                     {
                         await fileStream.WriteAsync(buffer, 0, bytesRead, token);
                         fileDownloaded += bytesRead;
-                        BytesProgressChanged?.Invoke(downloadedSoFar + fileDownloaded, totalBytes);
+                        BytesProgressChanged?.Invoke(downloadedSoFar + Math.Min(fileDownloaded, file.CompressedSize ?? file.Size), totalBytes);
                     }
                 }
                 
