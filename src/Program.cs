@@ -19,7 +19,7 @@ namespace AlvaVia.Payloader;
 /// </summary>
 static class Program
 {
-    private const string DefaultBaseUrl = "http://app.updates.example/uploads/delta";
+    private const string DefaultBaseUrl = "https://app.updates.example/uploads/delta";
     private const string DefaultInstallPath = @"C:\MiraLinRetailPro";
 
     [STAThread]
@@ -146,7 +146,7 @@ MiraLin Retail Pro Updater
 Usage: NorveLin.exe [options]
 
 Options:
-  -url <url>       Server URL (default: http://app.updates.example/uploads)
+  -url <url>       Server URL (default: https://app.updates.example/uploads)
   -path <path>     Installation path (default: C:\MiraLinRetailPro)
   -app <id>        Target application ID
   -auto            Auto-start update on launch

@@ -84,6 +84,7 @@ public sealed class MainFormTests : IDisposable
     [Fact]
     public void Cancel_StopsTheUpdateAndEnablesInstall()
     {
+        _server.Delay = TimeSpan.FromSeconds(5);
         Open("manager");
         PumpUntil(() => LogText.Contains("Manifest loaded"));
 

@@ -53,6 +53,22 @@ public class ProgramTests
     }
 
     [Fact]
+    public void SilentUpdate_DefaultServerIsHttps()
+    {
+        var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "NorveLin.exe");
+        using var process = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" -silent -pos -path \"{NewDir()}\"")
+        {
+            UseShellExecute = false,
+            RedirectStandardOutput = true
+        })!;
+        string? line;
+        while ((line = process.StandardOutput.ReadLine()) != null && !line.StartsWith("URL:")) { }
+        process.Kill();
+
+        Assert.Equal("URL: https://app.updates.example/uploads/delta", line);
+    }
+
+    [Fact]
     public void IncrementalUpdate_SecondRunIsAlreadyUpToDate()
     {
         using var server = TestServer.WithRelease();

@@ -19,6 +19,7 @@ public sealed class TestServer : IDisposable
 
     public AppManifest Manifest { get; } = new() { Version = "3.0.0" };
     public List<string> Requests { get; } = new();
+    public TimeSpan Delay { get; set; } // before each file is served
     public string Url { get; } = $"http://127.0.0.1:{FreePort()}";
 
     public TestServer()
@@ -99,7 +100,10 @@ public sealed class TestServer : IDisposable
             if (key == "manifest.json")
                 data = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(Manifest));
             else
+            {
+                await Task.Delay(Delay);
                 lock (Requests) { Requests.Add(key); _files.TryGetValue(key, out data); }
+            }
 
             if (data == null) context.Response.StatusCode = 404;
             else context.Response.OutputStream.Write(data, 0, data.Length);

@@ -39,6 +39,25 @@ public class UpdateServiceTests
     }
 
     [Fact]
+    public async Task AFileThatDoesNotMatchItsChecksumIsNeitherInstalledNorRecorded()
+    {
+        using var server = TestServer.WithRelease();
+        var dir = ProgramTests.NewDir();
+        server.Put("pos", "pos.exe", "pos a"); // a truncated body; the manifest keeps the whole file's checksum
+
+        var (success, errors) = await UpdateAsync(server, dir, "pos");
+
+        Assert.False(success);
+        Assert.Contains("Failed to download pos.exe: Checksum mismatch for pos.exe", errors);
+        Assert.False(File.Exists(Path.Combine(dir, "pos", "pos.exe")));
+
+        server.Put("pos", "pos.exe", "pos app");
+        server.Requests.Clear();
+        Assert.True((await UpdateAsync(server, dir, "pos")).Success);
+        Assert.Contains("pos/pos.exe", server.Requests);
+    }
+
+    [Fact]
     public async Task APathLeavingTheInstallFolderIsRefused()
     {
         using var server = TestServer.WithRelease();

@@ -257,10 +257,10 @@ public class MainForm : Form
                 if (appComboBox.Items[i] is AppItem item && item.App.Id == _targetApp)
                 {
                     appComboBox.SelectedIndex = i;
+                    InstallButton_Click(this, EventArgs.Empty);
                     break;
                 }
             }
-            InstallButton_Click(this, EventArgs.Empty);
         }
     }
     
@@ -459,7 +459,7 @@ public class MainForm : Form
     private void CreateWebShortcuts(string utilitiesFolder)
     {
         CreateUrlShortcut(utilitiesFolder, "Documentation.url", "https://docs.miralin.example");
-        CreateUrlShortcut(utilitiesFolder, "Help && Support.url", "https://support.miralin.example");
+        CreateUrlShortcut(utilitiesFolder, "Help & Support.url", "https://support.miralin.example");
         CreateUrlShortcut(utilitiesFolder, "MiraLin Portal.url", "https://app.miralin.example");
     }
     
@@ -477,7 +477,10 @@ public class MainForm : Form
                 shortcut.IconLocation = iconPath;
             shortcut.Save();
         }
-        catch { }
+        catch (Exception ex)
+        {
+            throw new IOException($"{Path.GetFileName(shortcutPath)}: {ex.Message}", ex);
+        }
     }
     
     private void CreatePosUtilityShortcuts(dynamic shell, string utilitiesFolder, string exePath, string workingDir, ApplicationInfo app)

@@ -212,6 +212,7 @@ public class UpdateService : IDisposable
     /// </summary>
     public async Task<bool> UpdateApplicationAsync(AppManifest manifest, string appId)
     {
+        _cts?.Dispose();
         _cts = new CancellationTokenSource();
         var token = _cts.Token;
 
@@ -368,6 +369,7 @@ public class UpdateService : IDisposable
                     BytesProgressChanged?.Invoke(downloadedSoFar + fileDownloaded, totalBytes);
                 }
             }
+            VerifyChecksum(localPath, file);
 
             // Update local state
             var key = $"{utility.Folder}/{file.Path}";
@@ -450,6 +452,7 @@ public class UpdateService : IDisposable
                     BytesProgressChanged?.Invoke(downloadedSoFar + fileDownloaded, totalBytes);
                 }
             }
+            VerifyChecksum(localPath, file);
 
             // Update local state
             var key = $"{localFolder}/{file.Path}";
@@ -467,6 +470,16 @@ public class UpdateService : IDisposable
             ErrorOccurred?.Invoke($"Failed to download {file.Name}: {ex.Message}");
             return false;
         }
+    }
+
+    /// <summary>
+    /// Remove a downloaded file whose MD5 differs from its manifest checksum, so it is neither installed nor recorded
+    /// </summary>
+    private static void VerifyChecksum(string localPath, FileEntry file)
+    {
+        if (string.Equals(ComputeChecksum(localPath), file.Checksum, StringComparison.OrdinalIgnoreCase)) return;
+        File.Delete(localPath);
+        throw new InvalidDataException($"Checksum mismatch for {file.Path}");
     }
 
     /// <summary>
