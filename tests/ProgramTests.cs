@@ -10,15 +10,19 @@ public class ProgramTests
 {
     public static string NewDir() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "norvelin-" + Guid.NewGuid().ToString("N"))).FullName;
 
-    private static (int ExitCode, string Output) Run(params string[] args)
+    private static Process Start(params string[] args)
     {
         var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "NorveLin.exe");
-        var start = new ProcessStartInfo("mono", string.Join(" ", new[] { exe }.Concat(args).Select(a => $"\"{a}\"")))
+        return Process.Start(new ProcessStartInfo("mono", string.Join(" ", new[] { exe }.Concat(args).Select(a => $"\"{a}\"")))
         {
             UseShellExecute = false,
             RedirectStandardOutput = true
-        };
-        using var process = Process.Start(start)!;
+        })!;
+    }
+
+    private static (int ExitCode, string Output) Run(params string[] args)
+    {
+        using var process = Start(args);
         var output = process.StandardOutput.ReadToEnd();
         process.WaitForExit();
         return (process.ExitCode, output);
@@ -55,12 +59,7 @@ public class ProgramTests
     [Fact]
     public void SilentUpdate_DefaultServerIsHttps()
     {
-        var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "NorveLin.exe");
-        using var process = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" -silent -pos -path \"{NewDir()}\"")
-        {
-            UseShellExecute = false,
-            RedirectStandardOutput = true
-        })!;
+        using var process = Start("-silent", "-pos", "-path", NewDir());
         string? line;
         while ((line = process.StandardOutput.ReadLine()) != null && !line.StartsWith("URL:")) { }
         process.Kill();
