@@ -396,14 +396,13 @@ public class UpdateService : IDisposable
         {
             // Shared files come from the shared folder; all files go to the app folder
             var source = manifest.Shared.Files.Contains(file) ? manifest.Shared.Folder : appFolder;
-            var localFolder = appFolder;
             
             // Construct URL - files may be compressed
             var remotePath = file.Compressed ? file.Path + ".gz" : file.Path;
             var url = $"{_baseUrl}/{source}/{remotePath}";
             
             // Local destination
-            var localPath = GetLocalPath(localFolder, file.Path);
+            var localPath = GetLocalPath(appFolder, file.Path);
             
             // Ensure directory exists
             var dir = Path.GetDirectoryName(localPath);
@@ -455,7 +454,7 @@ public class UpdateService : IDisposable
             VerifyChecksum(localPath, file);
 
             // Update local state
-            var key = $"{localFolder}/{file.Path}";
+            var key = $"{appFolder}/{file.Path}";
             _localState.Files[key] = new LocalFileState
             {
                 Checksum = file.Checksum,
