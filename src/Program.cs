@@ -114,7 +114,7 @@ static class Program
             return;
         }
 
-        Console.WriteLine($"MiraLin Updater - Silent Mode");
+        Console.WriteLine("MiraLin Updater - Silent Mode");
         Console.WriteLine($"URL: {baseUrl}");
         Console.WriteLine($"Path: {installPath}");
         Console.WriteLine($"App: {targetApp}");

@@ -424,7 +424,7 @@ public class MainForm : Form
             // Create standard web shortcuts
             CreateWebShortcuts(utilitiesFolder);
             
-            Log($"Start Menu utilities created", Color.LightGreen);
+            Log("Start Menu utilities created", Color.LightGreen);
         }
         catch (Exception ex)
         {
